@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading.Tasks;
+
+namespace PilotFilesListener
+{
+    /// <summary>
+    /// Serialises actions per object id. Work for the same id runs in order, and different ids run
+    /// in parallel. A faulted action does not stop the next one.
+    /// </summary>
+    internal class QueueByObject
+    {
+        private readonly ConcurrentDictionary<Guid, Task> _queue = new ConcurrentDictionary<Guid, Task>();
+
+        public void Enqueue(Guid objId, Action action)
+        {
+            var task = _queue.AddOrUpdate(objId, id =>
+                Task.Factory.StartNew(action),
+                (id, t) => t.ContinueWith(_ =>
+                {
+                    action();
+                }));
+
+            // Removes the entry only while it still holds this task, so a continuation chained on
+            // in the meantime stays queued.
+            task.ContinueWith(t => _queue.RemoveByKeyValue(objId, task));
+        }
+    }
+
+    public static class ConcurrentDictionaryExtensions
+    {
+        public static void RemoveByKeyValue<TKey, TValue>(this ConcurrentDictionary<TKey, TValue> dictionary, TKey key, TValue value) 
+        {
+            ((System.Collections.Generic.ICollection<System.Collections.Generic.KeyValuePair<TKey, TValue>>)dictionary).Remove(new System.Collections.Generic.KeyValuePair<TKey, TValue>(key, value));
+        }
+    }
+}
