@@ -56,11 +56,10 @@ namespace PilotFilesListener
         private CommonSettings LoadCommonSettings(Guid id)
         {
             var settingsObject = ((IModifierBackend)_dataSource).GetObject(id);
-            if (settingsObject == null)
+            if (settingsObject == null || !settingsObject.Attributes.ContainsKey("bim_common_settings"))
                 return null;
 
             var serializer = new SettingsSerializer();
-            // Throws if the settings object lacks the "bim_common_settings" attribute.
             return serializer.DeserializeCommon(settingsObject.Attributes["bim_common_settings"].StrValue);
         }
     }
