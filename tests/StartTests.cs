@@ -83,7 +83,7 @@ namespace Tests
                 Listener.WaitFor(() => { lock (failures) return failures.Count == 2; });
                 Assert.InRange((failures[1] - failures[0]).TotalSeconds, 4.5, 6);
                 listener.Server.Start();
-                Assert.True(start.ContinueWith(x => x).Wait(10000));
+                Listener.WaitFor(() => start.IsCompleted, 10);
                 Assert.Contains("No licence with code 92", Assert.IsType<PilotException>(start.Exception.InnerException).Message);
             }
         }
