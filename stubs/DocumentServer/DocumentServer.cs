@@ -177,9 +177,10 @@ namespace StandIns
 
         private void Edit(Guid objectId, Action<DObject> edit)
         {
-            var obj = Copy(GetObject(objectId));
+            var stored = GetObject(objectId);
+            var obj = Copy(stored);
             edit(obj);
-            Apply(GetObject(objectId), obj, null, null);
+            Apply(stored, obj, null, null);
         }
 
         /// <summary>
