@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Ascon.Pilot.BimConverters.Core;
 using Ascon.Pilot.DataClasses;
@@ -49,6 +50,11 @@ namespace Tests
                 var operation = Listener.Journal(source).Single();
                 Assert.Equal((ServerOperationStatus.Completed, 100, "house.rnp"), (operation.Status, operation.ProgressValue, operation.FileName));
             }
+            var storage = new StorageProvider();
+            var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ifc");
+            storage.Register(Guid.Empty, missing);
+            Assert.Throws<FileNotFoundException>(() => storage.Open(Guid.Empty));
+            Assert.False(File.Exists(missing));
         }
 
         [Fact]

@@ -58,6 +58,11 @@ namespace Tests
                 Assert.Equal((ServerOperationStatus.Cancelled, 40), (manager.GetOperation(unfinished).Status, manager.GetOperation(unfinished).ProgressValue));
                 Assert.Equal((ServerOperationStatus.Error, "boom"), (manager.GetOperation(failed).Status, manager.GetOperation(failed).Error));
             }
+            using (var factory = new OperationManagerFactory())
+            {
+                var running = factory.CreateOperationsManager().CreateOperation(7, "c.rnp", Guid.NewGuid()).ChangeStatus(ServerOperationStatus.Converting).GetOperationId();
+                Assert.Equal(ServerOperationStatus.Converting, factory.CreateOperationsManager().GetOperation(running).Status);
+            }
         }
 
         [Fact]
@@ -75,11 +80,17 @@ namespace Tests
                 Assert.Equal(new[] { ids[2], ids[1] }, manager.GetRecentServerOperations(2).Select(x => x.Id));
                 Assert.Equal(new[] { ids[0] }, manager.GetRecentServerOperations(2, 2).Select(x => x.Id));
 
-                new OperationBuilder(manager.GetOperation(ids[0]), adapter.GetWriter()).ChangeStatus(ServerOperationStatus.Completed);
+                new OperationBuilder(manager.GetOperation(ids[0]), adapter.GetWriter(), adapter.GetReader()).ChangeStatus(ServerOperationStatus.Completed);
                 manager.RequestCancelOperation(ids[0]);
                 manager.RequestCancelOperation(ids[1]);
                 Assert.Equal(ServerOperationStatus.Completed, manager.GetOperation(ids[0]).Status);
                 Assert.True(manager.IsOperationCancellationRequested(ids[1]));
+
+                var downloading = manager.CreateOperation(7, "d.rnp", Guid.NewGuid()).ChangeStatus(ServerOperationStatus.Downloading);
+                manager.RequestCancelOperation(downloading.GetOperationId());
+                downloading.ChangeProgress(ServerOperationStatus.DirectoryCreating, 50).ChangeStatus(ServerOperationStatus.Converting);
+                Assert.True(manager.IsOperationCancellationRequested(downloading.GetOperationId()));
+                Assert.Equal(ServerOperationStatus.Canceled, manager.GetOperation(downloading.ChangeStatus(ServerOperationStatus.Canceled).GetOperationId()).Status);
             }
         }
 

@@ -61,6 +61,13 @@ namespace Tests
             release.Set();
             Listener.WaitFor(() => { lock (order) return order.Count == 3; });
             Assert.Equal(new[] { "other object", "slow", "after fault" }, order);
+
+            var runs = 0;
+            var busy = Guid.NewGuid();
+            System.Threading.Tasks.Parallel.For(0, 2000, x => queue.Enqueue(busy, () => Interlocked.Increment(ref runs)));
+            Listener.WaitFor(() => runs >= 2000);
+            Thread.Sleep(200);
+            Assert.Equal(2000, runs);
         }
 
         [Fact]

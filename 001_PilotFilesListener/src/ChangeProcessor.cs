@@ -84,15 +84,6 @@ namespace PilotFilesListener
                                 _filesController.UploadNewFileVersion(resultPath, change.New);
                             }
 
-                            // Failing to delete temp files is ignored so that it cannot turn a
-                            // finished upload into an error.
-                            try
-                            {
-                                File.Delete(path);
-                                File.Delete(resultPath);
-                            }
-                            catch { }
-
                             operation.ChangeStatus(ServerOperationStatus.Completed);
                             _changeAcceptingAction.Invoke(changesetDataIdentity, rule.Id);
                         }
@@ -101,6 +92,18 @@ namespace PilotFilesListener
                             _logger.Error(e.Message, e);
                             operation.SetErrorStatus(e);
                             _changeAcceptingAction.Invoke(changesetDataIdentity, rule.Id);
+                        }
+                        finally
+                        {
+                            // Temp files go on every path, cancel and failed upload too. Failing to
+                            // delete them is ignored so that it cannot turn a finished upload into an
+                            // error.
+                            try
+                            {
+                                File.Delete(path);
+                                File.Delete(resultPath);
+                            }
+                            catch { }
                         }
                     });
                 }

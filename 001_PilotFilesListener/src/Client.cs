@@ -79,6 +79,8 @@ namespace PilotFilesListener
             callback.RegisterListener(backend);
 
             var filesController = new FilesController(fileArchiveApi, _settings, backend, storageProvider);
+            // A reconnect builds the pipeline again; the previous service's subscription ends here.
+            _fileProcessingService?.Dispose();
             _fileProcessingService = new FileProcessingService(backend);
 
             var changeProcessor = new ChangeProcessor(AcceptChange, convertingQueue, operationManager, filesController, _logger);

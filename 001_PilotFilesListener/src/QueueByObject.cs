@@ -11,19 +11,30 @@ namespace PilotFilesListener
     internal class QueueByObject
     {
         private readonly ConcurrentDictionary<Guid, Task> _queue = new ConcurrentDictionary<Guid, Task>();
+        /// <summary>
+        /// The factories below start or chain the action, so they must run once: every change of
+        /// the dictionary takes this lock, and AddOrUpdate never has to retry them.
+        /// </summary>
+        private readonly object _lock = new object();
 
         public void Enqueue(Guid objId, Action action)
         {
-            var task = _queue.AddOrUpdate(objId, id =>
-                Task.Factory.StartNew(action),
-                (id, t) => t.ContinueWith(_ =>
-                {
-                    action();
-                }));
+            Task task;
+            lock (_lock)
+                task = _queue.AddOrUpdate(objId, id =>
+                    Task.Factory.StartNew(action),
+                    (id, t) => t.ContinueWith(_ =>
+                    {
+                        action();
+                    }));
 
             // Removes the entry only while it still holds this task, so a continuation chained on
             // in the meantime stays queued.
-            task.ContinueWith(t => _queue.RemoveByKeyValue(objId, task));
+            task.ContinueWith(t =>
+            {
+                lock (_lock)
+                    _queue.RemoveByKeyValue(objId, task);
+            });
         }
     }
 

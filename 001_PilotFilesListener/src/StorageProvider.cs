@@ -29,7 +29,7 @@ namespace PilotFilesListener
 
         public Stream Open(Guid id)
         {            
-            return File.Open(_files[id], FileMode.OpenOrCreate);
+            return File.OpenRead(_files[id]);
         }
 
         public void ClearActualFileId(Guid objId) => throw new NotSupportedException();

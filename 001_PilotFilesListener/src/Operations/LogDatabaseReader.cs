@@ -24,14 +24,16 @@ namespace PilotFilesListener.Operations
 
             _connection = new DatabaseConnector().Connect(filename);
             // Each pooled selector wraps a command on this single connection, so pooling reuses
-            // commands but never opens more connections.
+            // commands but never opens more connections; the connection is not thread-safe, so
+            // every read takes its lock.
             _serverLogSelector = new ReadCommandPool<ServerLogSelector>(x => new ServerLogSelector(_connection));
             _operationSelector = new ReadCommandPool<ServerOperationSelector>(x => new ServerOperationSelector(_connection));
         }
 
         public IReadOnlyList<ServerOperation> GetRecentOperations(int limit, int offset = 0)
         {
-            return _serverLogSelector.ReadList(x => x.SelectRecent(limit, offset));
+            lock (_connection)
+                return _serverLogSelector.ReadList(x => x.SelectRecent(limit, offset));
         }
 
         /// <summary>
@@ -40,14 +42,16 @@ namespace PilotFilesListener.Operations
         /// </summary>
         public IReadOnlyList<ServerOperation> GetOperationsByStatus(ServerOperationStatus[] statuses)
         {
-            using (var selector = new ServerLogOperationsByStatusSelector(_connection))
-                return selector.Select(statuses);
+            lock (_connection)
+                using (var selector = new ServerLogOperationsByStatusSelector(_connection))
+                    return selector.Select(statuses);
         }
 
         public ServerOperation GetOperation(Guid operationId)
         {
             // Returns null when no row has this id.
-            return _operationSelector.ReadDto(x => x.Select(operationId));
+            lock (_connection)
+                return _operationSelector.ReadDto(x => x.Select(operationId));
         }
 
         public void Dispose()

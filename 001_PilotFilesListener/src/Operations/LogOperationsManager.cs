@@ -59,20 +59,25 @@ namespace PilotFilesListener.Operations
             };
 
             _writer.UpdateServerOperation(operation);
-            return new OperationBuilder(operation, _writer);
+            return new OperationBuilder(operation, _writer, _reader);
         }
 
         public void RequestCancelOperation(Guid id)
         {
             // Throws NullReferenceException if the id is unknown, since the reader returns null
             // for a missing row.
-            var operation = _reader.GetOperation(id);
-            // Finished operations keep their final status; cancelling them has no effect.
-            if (operation.Status.IsCompleteStatus())
-                return;
+            // Taken with the builders' lock, so a builder cannot write its own status over the
+            // request.
+            lock (_writer)
+            {
+                var operation = _reader.GetOperation(id);
+                // Finished operations keep their final status; cancelling them has no effect.
+                if (operation.Status.IsCompleteStatus())
+                    return;
 
-            operation.Status = ServerOperationStatus.CancellationRequested;
-            _writer.UpdateServerOperation(operation);
+                operation.Status = ServerOperationStatus.CancellationRequested;
+                _writer.UpdateServerOperation(operation);
+            }
         }
 
         public IReadOnlyList<ServerOperation> GetRecentServerOperations(int limit, int offset = 0) => 

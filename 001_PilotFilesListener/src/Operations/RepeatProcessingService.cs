@@ -25,6 +25,8 @@ namespace PilotFilesListener.Operations
         public void Process(Guid ifcObjectId)
         {
             var file = _dataSource.GetObject(ifcObjectId);
+            if (file == null)
+                throw new ArgumentException($"Object {ifcObjectId} is not found.");
             // The change has no old state, only the current object.
             var change = new DChange(null, file.Dto);
             // Only the change type is set on the rule; its id and extension keep their defaults.
