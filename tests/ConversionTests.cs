@@ -123,11 +123,11 @@ namespace Tests
                 listener.Connect();
                 listener.SetMode(SourceFilesProcessingType.Auto);
                 var broken = listener.Add("broken.rnp", 0);
+                Listener.WaitFor(() => log.GetEvents().Any(x => x.Level == log4net.Core.Level.Error && x.ExceptionObject is InvalidOperationException));
                 var good = listener.Add("good.rnp", 10);
                 Listener.WaitFor(() => listener.Server.GetObject(good).Relations.Any());
                 Assert.Empty(listener.Server.GetObject(broken).Relations);
                 Assert.Equal(3, listener.Server.Objects().Count(x => x.ParentId == Listener.Folder));
-                Assert.Contains(log.GetEvents(), x => x.Level == log4net.Core.Level.Error && x.ExceptionObject is InvalidOperationException);
             }
             ((log4net.Repository.Hierarchy.Logger)Logger.Instance.Logger).RemoveAppender(log);
         }
