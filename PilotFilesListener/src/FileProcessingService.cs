@@ -59,8 +59,7 @@ namespace PilotFilesListener
             if (settingsObject == null || !settingsObject.Attributes.ContainsKey("bim_common_settings"))
                 return null;
 
-            var serializer = new SettingsSerializer();
-            return serializer.DeserializeCommon(settingsObject.Attributes["bim_common_settings"].StrValue);
+            return new SettingsSerializer().DeserializeCommon(settingsObject.Attributes["bim_common_settings"].StrValue);
         }
     }
 }

@@ -33,9 +33,9 @@ namespace PilotFilesListener
 
             // Creating a repository with an existing name throws, so this must run only once. The
             // Lazy holder guarantees that.
-            var repositoryName = $"{"PilotRvtListener"} Repository";
+            var repositoryName = "PilotRvtListener Repository";
             var hierarchy = LoggerManager.CreateRepository(repositoryName);
-            var loggerName = $"{"PilotRvtListener"} Logger";
+            var loggerName = "PilotRvtListener Logger";
             BasicConfigurator.Configure(hierarchy, console);
             return LogManager.GetLogger(repositoryName, loggerName);
         }

@@ -22,8 +22,7 @@ namespace PilotFilesListener.Operations
         public string GetVersion()
         {
             // Reports the version of this assembly, not of the host process.
-            var version = Assembly.GetExecutingAssembly().GetName().Version;
-            return version.ToString();
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         /// <summary>

@@ -40,8 +40,7 @@ namespace PilotFilesListener.Operations
                 // an empty file.
                 if (!HasSchema(connection))
                 {
-                    var createScript = CreateServerLogDatabaseScript;
-                    ApplySchema(createScript, connection);
+                    ApplySchema(CreateServerLogDatabaseScript, connection);
                 }
 
                 // Runs even right after creation. A new file has user_version 0, so migrations

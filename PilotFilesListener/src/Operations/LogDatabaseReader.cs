@@ -17,10 +17,9 @@ namespace PilotFilesListener.Operations
 
         public LogDatabaseReader(string filename)
         {
-            var creator = new DatabaseCreator();
             // Creating the database here as well lets the reader be built on its own before any
             // writer exists.
-            creator.CreateDatabase(filename);
+            new DatabaseCreator().CreateDatabase(filename);
 
             _connection = new DatabaseConnector().Connect(filename);
             // Each pooled selector wraps a command on this single connection, so pooling reuses

@@ -21,8 +21,7 @@ namespace PilotFilesListener.Operations
 
         public LogDatabaseWriter(string filename)
         {
-            var creator = new DatabaseCreator();
-            creator.CreateDatabase(filename);
+            new DatabaseCreator().CreateDatabase(filename);
 
             _connection = new DatabaseConnector().Connect(filename);
             _serverLogUpdater = new ServerLogUpdater(_connection);

@@ -34,7 +34,7 @@ namespace PilotFilesListener.Operations
 
             // Every status that is not final is requested, so a stuck operation is found whatever
             // stage it reached.
-            var damagedOperations = _reader.GetOperationsByStatus(notCompleteStatuses.ToArray());
+            var damagedOperations = _reader.GetOperationsByStatus(notCompleteStatuses);
 
             // Прерываем любые лопнувшие операции
             foreach (var damagedOperation in damagedOperations)

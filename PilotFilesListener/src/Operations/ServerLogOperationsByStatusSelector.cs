@@ -39,8 +39,7 @@ namespace PilotFilesListener.Operations
 
                 while (reader.Read())
                 {
-                    var operation = ServerOperationSelector.Read(reader);
-                    items.Add(operation);
+                    items.Add(ServerOperationSelector.Read(reader));
                 }
 
                 return items;
