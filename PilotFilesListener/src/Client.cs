@@ -5,6 +5,7 @@ using log4net;
 using PilotFilesListener.Commands;
 using PilotFilesListener.Operations;
 using PilotFilesListener.Settings;
+using System;
 
 namespace PilotFilesListener
 {
@@ -12,7 +13,7 @@ namespace PilotFilesListener
     /// Entry point: connects to the server and, on every successful connection, builds the whole
     /// processing pipeline again.
     /// </summary>
-    public class Client : IConnectionListener, System.IDisposable
+    public class Client : IConnectionListener, IDisposable
     {
         private readonly ILog _logger;
         private PilotHttpClientWrapper _client;
@@ -42,7 +43,7 @@ namespace PilotFilesListener
             _connectionService.Connect();
         }
 
-        public event System.EventHandler<ConnectionStateEventArgs> ConnectionStateChanged
+        public event EventHandler<ConnectionStateEventArgs> ConnectionStateChanged
         {
             add => _connectionService.ConnectionStateChanged += value;
             remove => _connectionService.ConnectionStateChanged -= value;
@@ -96,7 +97,7 @@ namespace PilotFilesListener
             serverCommandsService.RegisterCommands();
         }
 
-        public void Disconnected(System.Exception exception = null)
+        public void Disconnected(Exception exception = null)
         {
             _logger.Debug("Disconnected.");
             if (exception != null)
@@ -109,7 +110,7 @@ namespace PilotFilesListener
         /// Null-conditional because a change processor can finish before _eventChangesProcessor has
         /// been assigned.
         /// </summary>
-        private void AcceptChange(System.Guid changesetId, System.Guid ruleId)
+        private void AcceptChange(Guid changesetId, Guid ruleId)
         {
             _eventChangesProcessor?.AcceptChange(changesetId, ruleId);
         }

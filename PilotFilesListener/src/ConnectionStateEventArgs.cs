@@ -6,7 +6,7 @@ namespace PilotFilesListener
     /// Event data for connection changes; DisconnectException carries the error from a failed
     /// connect attempt and is null otherwise.
     /// </summary>
-    public class ConnectionStateEventArgs : System.EventArgs
+    public class ConnectionStateEventArgs : EventArgs
     {
         public ConnectionStateEventArgs(bool isConnected, Exception disconnectException)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
+using Ascon.Pilot.DataClasses;
 
 namespace PilotFilesListener.Settings
 {
@@ -48,8 +49,8 @@ namespace PilotFilesListener.Settings
             // Two rules for .rvt files: one applies on creation, the other on update.
             settings.Rules = new[]
             {
-                new Ascon.Pilot.DataClasses.DRule { Id = Guid.Parse("{EFEDF942-C61A-40C0-AACD-038067300569}"), ChangeType = Ascon.Pilot.DataClasses.ChangeType.Create, FileExtension = ".rvt" },
-                new Ascon.Pilot.DataClasses.DRule { Id = Guid.Parse("{444B216E-507E-4E7A-8B22-CE337A390F4D}"), ChangeType = Ascon.Pilot.DataClasses.ChangeType.Update, FileExtension = ".rvt" }
+                new DRule { Id = Guid.Parse("{EFEDF942-C61A-40C0-AACD-038067300569}"), ChangeType = ChangeType.Create, FileExtension = ".rvt" },
+                new DRule { Id = Guid.Parse("{444B216E-507E-4E7A-8B22-CE337A390F4D}"), ChangeType = ChangeType.Update, FileExtension = ".rvt" }
 
             };
             settings.ChunkSize = 1024 * 1024;
