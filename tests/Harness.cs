@@ -76,7 +76,7 @@ namespace Tests
             Rules = new[]
             {
                 new DRule { Id = new Guid("{EFEDF942-C61A-40C0-AACD-038067300569}"), ChangeType = ChangeType.Create, FileExtension = ".rnp" },
-                new DRule { Id = new Guid("{444B216E-507E-4E7A-8B22-CE337A390F4D}"), ChangeType = ChangeType.Change, FileExtension = ".rnp" }
+                new DRule { Id = new Guid("{444B216E-507E-4E7A-8B22-CE337A390F4D}"), ChangeType = ChangeType.Update, FileExtension = ".rnp" }
             },
             ChunkSize = 1024 * 1024
         };

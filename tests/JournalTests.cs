@@ -90,7 +90,7 @@ namespace Tests
                 manager.RequestCancelOperation(downloading.GetOperationId());
                 downloading.ChangeProgress(ServerOperationStatus.DirectoryCreating, 50).ChangeStatus(ServerOperationStatus.Converting);
                 Assert.True(manager.IsOperationCancellationRequested(downloading.GetOperationId()));
-                Assert.Equal(ServerOperationStatus.Canceled, manager.GetOperation(downloading.ChangeStatus(ServerOperationStatus.Canceled).GetOperationId()).Status);
+                Assert.Equal(ServerOperationStatus.Cancelled, manager.GetOperation(downloading.ChangeStatus(ServerOperationStatus.Cancelled).GetOperationId()).Status);
             }
         }
 
@@ -117,7 +117,7 @@ namespace Tests
                 Remote(listener, "RequestCancelProcessing", recent[0].Id);
                 converter.Gate.Set();
                 Listener.WaitFor(() => listener.Server.PendingChanges == 0);
-                Assert.Equal(new[] { ServerOperationStatus.Canceled, ServerOperationStatus.Completed }, Remote(listener, 2, 0).Select(x => x.Status));
+                Assert.Equal(new[] { ServerOperationStatus.Cancelled, ServerOperationStatus.Completed }, Remote(listener, 2, 0).Select(x => x.Status));
                 Assert.Empty(listener.Server.GetObject(second).Relations);
                 Assert.Equal(3, listener.Server.Objects().Count(x => x.ParentId == Listener.Folder));
             }

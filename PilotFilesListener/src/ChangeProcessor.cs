@@ -64,9 +64,9 @@ namespace PilotFilesListener
                         {
                             // Reads the status back from the manager because a cancel may have
                             // been requested while the conversion was running.
-                            if (_operationManager.GetOperation(operation.GetOperationId()).Status == ServerOperationStatus.Canceling)
+                            if (_operationManager.GetOperation(operation.GetOperationId()).Status == ServerOperationStatus.CancellationRequested)
                             {
-                                operation.ChangeStatus(ServerOperationStatus.Canceled);
+                                operation.ChangeStatus(ServerOperationStatus.Cancelled);
                                 _changeAcceptingAction.Invoke(changesetDataIdentity, rule.Id);
                                 return;
                             }

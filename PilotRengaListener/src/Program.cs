@@ -27,7 +27,7 @@ namespace PilotRengaListener
                     new DRule()
                     {
                         Id = new Guid("{444B216E-507E-4E7A-8B22-CE337A390F4D}"),
-                        ChangeType = ChangeType.Change,
+                        ChangeType = ChangeType.Update,
                         FileExtension = ".rnp"
                     }
                 },
